@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.IO;
 using System.Numerics;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -279,15 +280,15 @@ public sealed class FilterEngine : IDisposable
         // built once for the frame.
         bool pyramidOn = glowOn || tsOn || rimOn || glossOn;
 
-        // E returns 0 for a group that is switched off. Fields read with p.Get directly keep their
-        // values and rely on the shader to ignore them.
-        float E(string g, string k, float def = 0) => p.Enabled(g) ? p.Get(g, k, def) : 0;
+        // E returns the neutral default for a group that is switched off. Fields read with p.Get
+        // directly keep their values and rely on the shader to ignore them while their amount is 0.
+        float E(string g, string k, float def = 0) => p.Enabled(g) ? p.Get(g, k, def) : def;
 
         var cb = new CB
         {
-            A = new Vector4(E("exposure", "ev"), p.Get("color", "gamma", 1f), p.Get("color", "brightness"), p.Get("color", "contrast", 1f)),
-            B = new Vector4(p.Get("color", "saturation", 1f), p.Get("color", "vibrance"), p.Get("whiteBalance", "temperature"), p.Get("whiteBalance", "tint")),
-            C = new Vector4(p.Get("tonal", "shadows"), p.Get("tonal", "highlights"), bloomOn ? p.Get("bloom", "intensity") : 0, glowOn ? p.Get("glow", "intensity") : 0),
+            A = new Vector4(E("exposure", "ev"), E("color", "gamma", 1f), E("color", "brightness"), E("color", "contrast", 1f)),
+            B = new Vector4(E("color", "saturation", 1f), E("color", "vibrance"), E("whiteBalance", "temperature"), E("whiteBalance", "tint")),
+            C = new Vector4(E("tonal", "shadows"), E("tonal", "highlights"), bloomOn ? p.Get("bloom", "intensity") : 0, glowOn ? p.Get("glow", "intensity") : 0),
             D = new Vector4(E("sharpen", "amount"), E("vignette", "amount"), p.Get("vignette", "softness", 0.5f), E("grain", "amount")),
             E = new Vector4(E("fade", "amount"), E("tonemap", "amount"), tsOn ? p.Get("tiltShift", "strength") : 0, p.Get("tiltShift", "focus", 0.55f)),
             F = new Vector4(p.Get("tiltShift", "width", 0.25f), E("splitTone", "shadowAmt"), E("splitTone", "highlightAmt"), (Environment.TickCount64 % 1000) / 1000f),
