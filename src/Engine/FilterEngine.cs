@@ -154,7 +154,10 @@ public sealed class FilterEngine : IDisposable
         lock (_lock) { s = _session; p = _pool; _session = null; _pool = null; _item = null;
             if (p != null) p.FrameArrived -= OnFrame; }
         s?.Dispose(); p?.Dispose();
-        lock (_lock) { _backRtv?.Dispose(); _backRtv = null; _sc?.Dispose(); _sc = null; }
+        // D3D11 destroys released objects late, and a window takes a new flip-model swap chain only
+        // once the old one is gone: ClearState drops the pipeline's hold on the back buffer and
+        // Flush destroys it, so Start can rebind to the same overlay.
+        lock (_lock) { _backRtv?.Dispose(); _backRtv = null; _sc?.Dispose(); _sc = null; _ctx.ClearState(); _ctx.Flush(); }
     }
 
     private void CreateSwapChain()

@@ -121,7 +121,7 @@ float4 PS_Final(VOut i) : SV_Target
         refl /= n;
         float mask = smoothstep(0, 0.01 + H.w * 0.3, below) * (1 - saturate(below / max(1 - Q.y, 0.01)) * 0.5);
         // With depth, the floor is where the pixel lies on the fitted ground slope.
-        float ground = 1 - smoothstep(Dp.y, max(Dp.z, Dp.y + 0.01), abs(t3.Sample(s0, uv).r));
+        float ground = 1 - smoothstep(Dp.y, max(Dp.z, Dp.y + 0.01), abs(t3.SampleLevel(s0, uv, 0).r));
         mask *= lerp(1, ground, Dp.x);
         c += (refl * H.x * 0.5 + max(refl - 0.5, 0) * H.z + Q.x) * mask;
     }
