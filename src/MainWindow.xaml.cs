@@ -66,6 +66,7 @@ public partial class MainWindow : Window
 
         BuildCards();
         ShowGames();
+        ShowRobloxState();
         InitSettings();
         Fx.SmoothScroll(CardScroll); Fx.Reveal(CardScroll, CardPanel);
         Fx.SmoothScroll(GameScroll); Fx.Reveal(GameScroll, GamePanel);
@@ -285,11 +286,12 @@ public partial class MainWindow : Window
             if (_game != null) _settings.GameProfiles[_game.Process] = p.Name;
             _settings.Save();
         }
-        _loadingCards = true;
-        _refreshCards?.Invoke();
-        _loadingCards = false;
+        RefreshCards();
         _engine?.SetPreset(_current.Clone());
     }
+
+    /// <summary>Shows _current on the cards; the sliders' change handlers skip what this sets.</summary>
+    void RefreshCards() { _loadingCards = true; _refreshCards?.Invoke(); _loadingCards = false; }
 
     // The engine renders on the capture thread, so it gets its own copy of every change.
     void Edit(Action change) { change(); _engine?.SetPreset(_current.Clone()); }
@@ -321,7 +323,7 @@ public partial class MainWindow : Window
             reset.Click += (_, _) =>
             {
                 Edit(() => _current.ResetGroup(g.Key, _store.All.FirstOrDefault(x => x.IsBuiltIn && x.Name == _current.Name) ?? new Preset()));
-                _loadingCards = true; _refreshCards?.Invoke(); _loadingCards = false;
+                RefreshCards();
             };
             panel.Children.Add(reset);
             CardPanel.Children.Add(Card(panel));
@@ -393,7 +395,6 @@ public partial class MainWindow : Window
                 }
             }));
         }
-        ShowRobloxState();
     }
 
     void Play(GameEntry g)
