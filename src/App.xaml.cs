@@ -209,9 +209,10 @@ public static class Fx
             busy = true;                       // further notches keep this animation and retarget it
             // The animation runs from the live offset so a retarget never jumps. FillBehavior.Stop
             // releases the attached property on completion, so later native scrolls are not
-            // overridden by a held value.
+            // overridden by a held value; the property then falls back to its base value, which is
+            // set to the target so the viewer stays where the glide ended instead of going to 0.
             var a = new DoubleAnimation(cur, target, TimeSpan.FromMilliseconds(280)) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }, FillBehavior = FillBehavior.Stop };
-            a.Completed += (_, _) => busy = false;               // → next glide starts from the real offset
+            a.Completed += (_, _) => { busy = false; sv.SetValue(OffsetProp, target); };   // → next glide starts from the real offset
             sv.BeginAnimation(OffsetProp, a);
         };
     }

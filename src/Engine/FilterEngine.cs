@@ -180,6 +180,8 @@ public sealed class FilterEngine : IDisposable
 
     private void CreateTargets()
     {
+        // The old views are released with their textures, so a restart does not leak them.
+        _bASrv?.Dispose(); _bARtv?.Dispose(); _bBSrv?.Dispose(); _bBRtv?.Dispose(); _pASrv?.Dispose(); _pARtv?.Dispose(); _pBSrv?.Dispose(); _pBRtv?.Dispose();
         Dispose(ref _bA, ref _bB, ref _pA, ref _pB);
         uint hw = (uint)Math.Max(_w / 2, 2), hh = (uint)Math.Max(_h / 2, 2);
         var fmt = Format.B8G8R8A8_UNorm;
@@ -239,7 +241,9 @@ public sealed class FilterEngine : IDisposable
             double gpu, capToPres;
             lock (_lock)
             {
-                if (_sc == null) return;
+                // _enabled is read again under the lock: SetEnabled(false) may have cleared the
+                // overlay since the check above, and this frame must not be shown after it.
+                if (_sc == null || !_enabled) return;
                 // If the game window has changed size, the pool is recreated at the new size and
                 // this frame is dropped; the next frame arrives at the new size.
                 if (frame.ContentSize.Width != _poolSize.Width || frame.ContentSize.Height != _poolSize.Height)

@@ -51,9 +51,9 @@ public sealed class RobloxWatcher
     {
         var player = Find(Player);
         var studio = Find(Studio);
-        // The player fires on a new pid or a new window handle; the studio fires only on a pid
-        // change.
+        // Each fires on a new pid or a new window handle, so a main window replaced in the same
+        // process (Studio's splash, for one) is reported too.
         if (player?.Pid != PlayerInfo?.Pid || player?.Hwnd != PlayerInfo?.Hwnd) { PlayerInfo = player; PlayerChanged?.Invoke(player); }
-        if (studio?.Pid != StudioInfo?.Pid) { StudioInfo = studio; StudioChanged?.Invoke(studio); }
+        if (studio?.Pid != StudioInfo?.Pid || studio?.Hwnd != StudioInfo?.Hwnd) { StudioInfo = studio; StudioChanged?.Invoke(studio); }
     }
 }

@@ -40,11 +40,14 @@ static class WgcInterop
             // The factory is requested directly as the interop interface, which exposes
             // CreateForWindow.
             Marshal.ThrowExceptionForHR(RoGetActivationFactory(hstr, ref iidInterop, out IntPtr factory));
+            // The wrapper takes its own reference, so the one the activation returned is released.
             var interop = (IGraphicsCaptureItemInterop)Marshal.GetObjectForIUnknown(factory);
+            Marshal.Release(factory);
             Guid iidItem = IID_Item;
             // FromAbi wraps the raw interface pointer returned for the window as a projected
-            // GraphicsCaptureItem.
-            return MarshalInterface<GraphicsCaptureItem>.FromAbi(interop.CreateForWindow(hwnd, ref iidItem));
+            // GraphicsCaptureItem; it takes its own reference, so the returned one is released.
+            IntPtr item = interop.CreateForWindow(hwnd, ref iidItem);
+            try { return MarshalInterface<GraphicsCaptureItem>.FromAbi(item); } finally { Marshal.Release(item); }
         }
         finally { WindowsDeleteString(hstr); }
     }
@@ -61,9 +64,10 @@ static class WgcInterop
     {
         using var dxgi = device.QueryInterface<IDXGIDevice>();
         // Wraps the D3D11 device's DXGI interface as a WinRT IDirect3DDevice for use by the
-        // capture frame pool.
+        // capture frame pool. FromAbi takes its own reference, so the returned one is released and
+        // the wrapper made on each pool resize is freed with it.
         Marshal.ThrowExceptionForHR(CreateDirect3D11DeviceFromDXGIDevice(dxgi.NativePointer, out IntPtr ptr));
-        return MarshalInterface<IDirect3DDevice>.FromAbi(ptr);
+        try { return MarshalInterface<IDirect3DDevice>.FromAbi(ptr); } finally { Marshal.Release(ptr); }
     }
 
     public static bool IsSupported => GraphicsCaptureSession.IsSupported();
