@@ -74,15 +74,15 @@ public class DepthEstimatorTests
         using var d = new DepthEstimator(path);
         Assert.Equal("ready (CPU, 448x252)", d.Status);
 
-        var outRr = new float[W * H];
-        Assert.True(d.Run(Frame(y => (byte)(y * 255 / (H - 1))), outRr, out float conf));
+        var offsets = new float[W * H];
+        Assert.True(d.Run(Frame(y => (byte)(y * 255 / (H - 1))), offsets, out float conf));
         Assert.True(conf > 0);
-        Assert.All(outRr, v => Assert.InRange(v, -1f, 1f));
+        Assert.All(offsets, v => Assert.InRange(v, -1f, 1f));
 
-        Array.Fill(outRr, 7f);
-        Assert.True(d.Run(Frame(_ => 128), outRr, out conf));
+        Array.Fill(offsets, 7f);
+        Assert.True(d.Run(Frame(_ => 128), offsets, out conf));
         Assert.Equal(0f, conf);
-        Assert.All(outRr, v => Assert.Equal(7f, v));
+        Assert.All(offsets, v => Assert.Equal(7f, v));
     }
 
     [Fact]

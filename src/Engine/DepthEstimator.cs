@@ -61,8 +61,8 @@ public sealed class DepthEstimator : IDisposable
     private static float Lerp(float a, float b, float t) => a + (b - a) * t;
 
     /// <summary>Run on one BGRA frame (W x H). Writes each pixel's offset from the fitted ground slope,
-    /// clamped to -1..1, into outRr (length W*H). conf = separation quality; when it is 0 outRr is left unchanged.</summary>
-    public bool Run(byte[] bgra, float[] outRr, out float conf)
+    /// clamped to -1..1, into offsets (length W*H). conf = separation quality; when it is 0 offsets is left unchanged.</summary>
+    public bool Run(byte[] bgra, float[] offsets, out float conf)
     {
         // Set first so every early return reports zero confidence.
         conf = 0;
@@ -76,13 +76,13 @@ public sealed class DepthEstimator : IDisposable
         {
             // Pixel-centre mapping: output pixel oy samples source row (oy + 0.5) * H / _mh - 0.5,
             // so both grids share edges; clamping keeps taps inside the frame at the borders.
-            float fy = (oy + 0.5f) * H / ((float)_mh) - 0.5f;
+            float fy = (oy + 0.5f) * H / (float)_mh - 0.5f;
             int y0 = (int)Math.Clamp(MathF.Floor(fy), 0, H - 1);
             int y1 = Math.Min(y0 + 1, H - 1);
             float ty = Math.Clamp(fy - y0, 0f, 1f);
             for (int ox = 0; ox < _mw; ox++)
             {
-                float fx = (ox + 0.5f) * W / ((float)_mw) - 0.5f;
+                float fx = (ox + 0.5f) * W / (float)_mw - 0.5f;
                 int x0 = (int)Math.Clamp(MathF.Floor(fx), 0, W - 1);
                 int x1 = Math.Min(x0 + 1, W - 1);
                 float tx = Math.Clamp(fx - x0, 0f, 1f);
@@ -106,7 +106,7 @@ public sealed class DepthEstimator : IDisposable
 
         float[] depth;                 // row-major [h][w]; high value = near
         using (var res = _s.Run(new[] { NamedOnnxValue.CreateFromTensor(_inName, t) }))
-            depth = ((NamedOnnxValue)res.First()).AsTensor<float>().ToArray();
+            depth = res.First().AsTensor<float>().ToArray();
         // The output is read as a flat _mw x _mh grid; a shorter tensor would index out of range
         // in the upsample.
         if (depth.Length < _mw * _mh) return false; // unexpected output tensor; don't feed garbage downstream
@@ -132,7 +132,7 @@ public sealed class DepthEstimator : IDisposable
         }
 
         // ---- 3. Robust normalisation (2nd..98th percentile) ----
-        var samp = new System.Collections.Generic.List<float>(d.Length / 5 + 1);
+        var samp = new List<float>(d.Length / 5 + 1);
         for (int i = 0; i < d.Length; i += 5) samp.Add(d[i]);
         samp.Sort();
         // Sampling every 5th pixel keeps the sort cheap; at 448x252 that is 22,579 values, with lo
@@ -146,8 +146,8 @@ public sealed class DepthEstimator : IDisposable
             d[i] = Math.Clamp((d[i] - lo) * inv, 0f, 1f);
 
         // ---- 4. RANSAC on bottom-half samples (y >= H/2), depth = p*y + q ----
-        var xs = new System.Collections.Generic.List<float>();
-        var ys = new System.Collections.Generic.List<float>();
+        var xs = new List<float>();
+        var ys = new List<float>();
         for (int oy = H / 2; oy < H; oy += 3)
             for (int ox = 0; ox < W; ox += 4)
             {
@@ -173,7 +173,7 @@ public sealed class DepthEstimator : IDisposable
             if (cc > bestCount) { bestCount = cc; bp = cp; bq = cq; }
         }
         // bestCount stays -1 only when every one of the 100 draws picked rows closer than 0.05
-        // apart; outRr and _prev are left untouched in that case.
+        // apart; offsets and _prev are left untouched in that case.
         if (bestCount < 0) return true; // degenerate; no usable sample pair, conf stays 0
 
         // ---- Least-squares refine over inliers, tolerance 0.03 ----
@@ -222,12 +222,12 @@ public sealed class DepthEstimator : IDisposable
                 // confidence dropped to 0, so smoothing restarts after a frame with no usable
                 // ground fit.
                 if (_prev != null) parallax = Lerp(_prev[oy * W + ox], parallax, 0.5f);
-                outRr[oy * W + ox] = parallax;
+                offsets[oy * W + ox] = parallax;
             }
         }
         // Cloned so the history holds this frame's smoothed values, not a reference the caller may
-        // overwrite in outRr.
-        _prev = (float[])outRr.Clone();
+        // overwrite in offsets.
+        _prev = (float[])offsets.Clone();
         return true;
     }
 
