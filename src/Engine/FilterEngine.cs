@@ -238,7 +238,6 @@ public sealed class FilterEngine : IDisposable
         long t0 = Stopwatch.GetTimestamp();
         try
         {
-            double gpu, capToPres;
             lock (_lock)
             {
                 // _enabled is read again under the lock: SetEnabled(false) may have cleared the
@@ -264,10 +263,10 @@ public sealed class FilterEngine : IDisposable
                 _sc.Present(0);
             }
             long t2 = Stopwatch.GetTimestamp();
-            gpu = (t2 - t0) * 1000.0 / Stopwatch.Frequency;
+            double gpu = (t2 - t0) * 1000.0 / Stopwatch.Frequency;
             // SystemRelativeTime is on the QPC timebase, the same one Stopwatch uses, so the
             // difference gives the latency from capture to present.
-            capToPres = t2 * 1000.0 / Stopwatch.Frequency - frame.SystemRelativeTime.TotalMilliseconds; // capture→present
+            double capToPres = t2 * 1000.0 / Stopwatch.Frequency - frame.SystemRelativeTime.TotalMilliseconds; // capture→present
             LastFrameMs = gpu;
             Metrics.OnPresent(gpu, capToPres);
         }
@@ -309,7 +308,7 @@ public sealed class FilterEngine : IDisposable
         // The radius is floored at 0.1 so that the blur step is never zero.
         float bloomR = Math.Max(p.Get("bloom", "radius", 1), 0.1f);
 
-        _ctx.IASetPrimitiveTopology(Vortice.Direct3D.PrimitiveTopology.TriangleList);
+        _ctx.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
         _ctx.VSSetShader(_vs);
         _ctx.PSSetSamplers(0, new[] { _samp });
         _ctx.PSSetConstantBuffer(0, _cb);
@@ -326,15 +325,15 @@ public sealed class FilterEngine : IDisposable
                 var r = Interlocked.Exchange(ref _depthResult, null);
                 if (r != null) { UploadDepth(r); _depthConf = _depthPendingConf; }
                 // 2. оценить период
-                long to = Stopwatch.GetTimestamp();
-                double dmin = (to - _lastDepthTick) * 1000.0 / Stopwatch.Frequency;
+                long now = Stopwatch.GetTimestamp();
+                double elapsedMs = (now - _lastDepthTick) * 1000.0 / Stopwatch.Frequency;
                 // Depth inference runs off the render thread and at most one job is in flight: a
                 // new one starts only when _depthBusy is 0 and at least 1000/DepthFps ms have
                 // passed since the last start. DepthFps is floored at 2, so the period is never
                 // above 500 ms; at the default 12 it is about 83 ms.
-                if (Volatile.Read(ref _depthBusy) == 0 && dmin >= 1000.0 / Math.Max(DepthFps, 2))
+                if (Volatile.Read(ref _depthBusy) == 0 && elapsedMs >= 1000.0 / Math.Max(DepthFps, 2))
                 {
-                    _lastDepthTick = to;
+                    _lastDepthTick = now;
                     // 3. маленькая копия из сырого кадра
                     Pass(_psPlain, _srcSrv, _dsRtv, DepthW, DepthH);
                     // 4. stage
@@ -354,14 +353,13 @@ public sealed class FilterEngine : IDisposable
                         {
                             try
                             {
-                                // 112896 is DepthW * DepthH (448 * 252). UploadDepth reads exactly
-                                // that many values.
-                                var u = new float[112896]; float conf;
+                                // UploadDepth reads exactly DepthW * DepthH values.
+                                var u = new float[DepthW * DepthH];
                                 // The result is published with Volatile.Write and is taken on the
                                 // render thread by Interlocked.Exchange, so each result is
                                 // uploaded at most once. A failed Run publishes nothing and keeps
                                 // the old depth.
-                                if (est.Run(bytes, u, out conf)) { _depthPendingConf = conf; Volatile.Write(ref _depthResult, u); }
+                                if (est.Run(bytes, u, out float conf)) { _depthPendingConf = conf; Volatile.Write(ref _depthResult, u); }
                             }
                             catch (Exception ex)
                             {
@@ -423,7 +421,7 @@ public sealed class FilterEngine : IDisposable
     }
 
     // ---------------- depth mode ----------------
-    private const int DepthW = 448, DepthH = 252;
+    private const int DepthW = DepthEstimator.W, DepthH = DepthEstimator.H;
     private DepthEstimator _depth;
     private ID3D11Texture2D _dsTex, _depthTex;
     private ID3D11RenderTargetView _dsRtv;
@@ -468,7 +466,7 @@ public sealed class FilterEngine : IDisposable
             {
                 // RowPitch is in bytes and the texture holds 2-byte halves, so each row starts at
                 // RowPitch / 2 halves.
-                var dst = (Half*)((IntPtr)m.DataPointer).ToPointer() + row * ((long)m.RowPitch / 2);
+                var dst = (Half*)m.DataPointer + row * ((long)m.RowPitch / 2);
                 int srcBase = row * DepthW;
                 for (int x = 0; x < DepthW; x++) dst[x] = (Half)r[srcBase + x];
             }
@@ -482,7 +480,7 @@ public sealed class FilterEngine : IDisposable
         try
         {
             for (int row = 0; row < DepthH; row++)
-                Marshal.Copy((IntPtr)m.DataPointer + (nint)(row * (long)m.RowPitch), _depthBytes, row * DepthW * 4, DepthW * 4);
+                Marshal.Copy(m.DataPointer + (nint)(row * (long)m.RowPitch), _depthBytes, row * DepthW * 4, DepthW * 4);
         }
         finally { _ctx.Unmap(st, 0); }
     }
