@@ -70,9 +70,9 @@ public static class Fx
         EventManager.RegisterClassHandler(typeof(Button), UIElement.PreviewMouseLeftButtonUpEvent,
             new MouseButtonEventHandler((s, _) => { if (s is Button b && !IsNav(b)) Scale(b, b.IsMouseOver ? 1.04 : 1.0, 380, spring: true); }));
         EventManager.RegisterClassHandler(typeof(ButtonBase), ButtonBase.ClickEvent,
-            new RoutedEventHandler((s, _) => Play(s is System.Windows.Controls.Primitives.ToggleButton ? "toggle" : "click")));
-        EventManager.RegisterClassHandler(typeof(System.Windows.Controls.Primitives.Selector), System.Windows.Controls.Primitives.Selector.SelectionChangedEvent,
-            new System.Windows.Controls.SelectionChangedEventHandler((s, e) => { if (ReferenceEquals(e.OriginalSource, s) && s is ListBox) Play("tick"); }));
+            new RoutedEventHandler((s, _) => Play(s is ToggleButton ? "toggle" : "click")));
+        EventManager.RegisterClassHandler(typeof(Selector), Selector.SelectionChangedEvent,
+            new SelectionChangedEventHandler((s, e) => { if (ReferenceEquals(e.OriginalSource, s) && s is ListBox) Play("tick"); }));
     }
     private static bool IsNav(FrameworkElement b) => b.Uid == "nav";     // sidebar does its own
 
@@ -119,7 +119,7 @@ public static class Fx
     /// </summary>
     private static readonly DependencyProperty OffsetProp =
         DependencyProperty.RegisterAttached("Offset", typeof(double), typeof(Fx),
-            new PropertyMetadata(0.0, (d, e) => ((System.Windows.Controls.ScrollViewer)d).ScrollToVerticalOffset((double)e.NewValue)));
+            new PropertyMetadata(0.0, (d, e) => ((ScrollViewer)d).ScrollToVerticalOffset((double)e.NewValue)));
 
     /// <summary>Sidebar nav button: stagger-slide in, slides on hover, spring press,
     /// and opts out of the global spring so the glide stays smooth.</summary>
@@ -186,7 +186,7 @@ public static class Fx
 
     /// <summary>Smooth scroll: the wheel glides to a target offset instead of jumping.
     /// Nested scrollers keep their own wheel behavior.</summary>
-    public static void SmoothScroll(System.Windows.Controls.ScrollViewer sv)
+    public static void SmoothScroll(ScrollViewer sv)
     {
         double target = 0;                 // accumulates while one glide is in flight (momentum)
         bool busy = false;
@@ -197,8 +197,8 @@ public static class Fx
             // element that is not a Visual. The walk stops at this viewer, so only scrollers
             // nested inside it opt out.
             for (var o = e.OriginalSource as DependencyObject; o != null && o != sv; o = o is Visual or System.Windows.Media.Media3D.Visual3D
-                ? System.Windows.Media.VisualTreeHelper.GetParent(o) : System.Windows.LogicalTreeHelper.GetParent(o))
-                if (o is System.Windows.Controls.ScrollViewer) return;   // let the nested one handle it
+                ? VisualTreeHelper.GetParent(o) : LogicalTreeHelper.GetParent(o))
+                if (o is ScrollViewer) return;   // let the nested one handle it
             e.Handled = true;
             double cur = sv.VerticalOffset;
             if (!busy) target = cur;           // fresh glide: start from wherever we are (never snap back)
@@ -220,7 +220,7 @@ public static class Fx
     /// <summary>Staggered reveal: rows rise-and-fade once as they scroll into view.
     /// Falls back to revealing whatever is left after a short timer so
     /// nothing can stay invisible if the scroll events never fire.</summary>
-    public static void Reveal(System.Windows.Controls.ScrollViewer sv, System.Windows.Controls.Panel p)
+    public static void Reveal(ScrollViewer sv, Panel p)
     {
         if (!Anim) return;
         var pending = p.Children.OfType<FrameworkElement>().ToList();
@@ -230,8 +230,8 @@ public static class Fx
             int i = 0;
             foreach (var r in pending.ToList())
             {
-                System.Windows.Point pt;
-                try { pt = r.TranslatePoint(new System.Windows.Point(0, 0), sv); } catch { continue; }
+                Point pt;
+                try { pt = r.TranslatePoint(new Point(0, 0), sv); } catch { continue; }
                 // TranslatePoint throws when the row is not in the same visual tree as the viewer;
                 // such rows are skipped here and left pending for a later scan or the safety
                 // timer.

@@ -74,7 +74,7 @@ public sealed class Preset
         // Throws on invalid JSON or a non-object root. Reload catches this; Import passes it to
         // the caller.
         var node = JsonNode.Parse(json)!.AsObject();
-        var p = new Preset
+        return new Preset
         {
             Name = node["name"]?.GetValue<string>() ?? "Imported",
             Category = node["category"]?.GetValue<string>() ?? "Custom",
@@ -82,7 +82,6 @@ public sealed class Preset
             GpuCost = node["gpuCost"]?.GetValue<int>() ?? 1,
             Effects = node["effects"]?.DeepClone() as JsonObject ?? new JsonObject()
         };
-        return p;
     }
 }
 
