@@ -86,7 +86,7 @@ public partial class MainWindow : Window
         Closed += (_, _) =>
         {
             _track.Stop(); _stats.Stop(); _watcher.Stop();
-            for (int id = 1; id <= 4; id++) UnregisterHotKey(Hwnd, id);
+            for (int id = 1; id <= HotkeyNames.Length; id++) UnregisterHotKey(Hwnd, id);
             _engine?.Dispose(); _overlay.Dispose();
             _settings.Save();
         };
